@@ -89,6 +89,7 @@ static int devices(const char *enumerator, char ids[][512], int max) {
  closedir(d0); return n;
 }
 /* values.xml holds <values><value name="N" type="string">text</value>...</values>; text is XML-escaped. */
+static const char *ent[][2] = { { "&amp;", "&" }, { "&lt;", "<" }, { "&gt;", ">" }, { "&quot;", "\"" }, { "&apos;", "'" } };
 static const char *element(const char *p, const char **end) {
  while ((p = strstr(p, "<value")) && p[6] == 's') p += 7;
  if (!p) return NULL;
@@ -106,7 +107,6 @@ static int getval(const char *dir, const char *name, char *o, size_t n) {
  while ((el = element(el, &end)) && !(found = named(el, end, name))) el = end;
  if (found) {
   const char *t = strchr(el, '>') + 1; size_t k = 0;
-  static const char *ent[][2] = { { "&amp;", "&" }, { "&lt;", "<" }, { "&gt;", ">" }, { "&quot;", "\"" }, { "&apos;", "'" } };
   while (t < end && strncmp(t, "</value>", 8) && k + 1 < n) {
    int hit = 0;
    for (int i = 0; i < 5 && !hit; i++) if (!strncmp(t, ent[i][0], strlen(ent[i][0]))) { o[k++] = ent[i][1][0]; t += strlen(ent[i][0]); hit = 1; }
@@ -122,8 +122,10 @@ static int setval(const char *dir, const char *name, const char *val) {
  for (const char *end, *el = x; x && (el = element(el, &end)); el = end)
   if (!named(el, end, name)) { memcpy(o + k, el, end - el); k += end - el; o[k++] = '\n'; }
  k += sprintf(o + k, "<value name=\"%s\" type=\"string\">", name);
- for (const char *s = val; *s; s++)
-  k += sprintf(o + k, "%s", *s == '&' ? "&amp;" : *s == '<' ? "&lt;" : *s == '>' ? "&gt;" : *s == '"' ? "&quot;" : *s == '\'' ? "&apos;" : (char[]){ *s, 0 });
+ for (const char *s = val; *s; s++) {
+  int i = 0; while (i < 5 && *s != ent[i][1][0]) i++;
+  if (i < 5) k += sprintf(o + k, "%s", ent[i][0]); else o[k++] = *s;
+ }
  k += sprintf(o + k, "</value>\n</values>\n");
  FILE *w = fopen(f, "wb"); int ok = w && fwrite(o, 1, k, w) == k; if (w) fclose(w);
  free(x); free(o); return ok;
