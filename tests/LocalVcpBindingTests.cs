@@ -1,13 +1,11 @@
 using System;
 using System.IO;
-using System.Security.Cryptography;
 using Xunit;
 public class LocalVcpBindingTests {
  public LocalVcpBindingTests(){Setup.Connect(Setup.Board);}
- static string Sha(string path){using(SHA256 s=SHA256.Create())return Convert.ToBase64String(s.ComputeHash(File.ReadAllBytes(path)));}
  [Fact] public void StageCopiesTheInfIntoTheStore(){
   string staged=LocalVcpBinding.Stage(Path.GetFullPath("slabvcp.inf"));
-  Assert.StartsWith(Path.Combine(Setup.Root,"registry","INF","oem"),staged);Assert.Equal(Sha("slabvcp.inf"),Sha(staged));}
+  Assert.StartsWith(Path.Combine(Setup.Root,"registry","INF","oem"),staged);Assert.Equal(File.ReadAllBytes("slabvcp.inf"),File.ReadAllBytes(staged));}
  [Fact] public void ApplySelectsAndInstallsTheStockEntryThenNameSticks(){
   string inf=Path.GetFullPath("slabvcp.inf");
   Assert.Contains("Device not started",Assert.Throws<Exception>(()=>LocalVcpBinding.Name(Setup.Board,"x")).Message);
