@@ -26,7 +26,7 @@ typedef struct { char desc[256], mfg[256], prov[256], sect[256], hwid[256], inf[
 typedef struct { char id[512], path[1024]; uint32_t flags; int n; Drv *drv; } Dev;
 typedef struct { int n; Dev dev[64]; } Set;
 #define FAIL(e) do { errno = (int)(e); return 0; } while (0)
-enum { NO_MORE_ITEMS = 259, INSUFFICIENT_BUFFER = 122, INVALID_PARAMETER = 87, FILE_NOT_FOUND = 2 };
+enum { NO_MORE_ITEMS = 259, INSUFFICIENT_BUFFER = 122, INVALID_PARAMETER = 87, FILE_NOT_FOUND = 2, ACCESS_DENIED = 5 };
 
 static void w2u(const wch *w, size_t len, char *o, size_t n) { /* UTF-16 to UTF-8, basic plane */
  size_t k = 0;
@@ -204,9 +204,9 @@ static int parse(const char *path, Drv **out) {
 }
 
 void *SetupDiCreateDeviceInfoList(void *guid, void *parent) { return calloc(1, sizeof(Set)); }
+static void fill(Set *s, int i, DevInfo *d) { memset(d->ClassGuid, 0, 16); d->DevInst = devinst(s->dev[i].id); d->Reserved = i; }
 static void add(Set *s, const char *id, DevInfo *d) {
- Dev *v = &s->dev[s->n]; memset(v, 0, sizeof *v); snprintf(v->id, sizeof v->id, "%s", id);
- memset(d->ClassGuid, 0, 16); d->DevInst = devinst(id); d->Reserved = s->n++;
+ Dev *v = &s->dev[s->n]; memset(v, 0, sizeof *v); snprintf(v->id, sizeof v->id, "%s", id); fill(s, s->n++, d);
 }
 BOOL SetupDiOpenDeviceInfo(Set *s, const wch *id, void *parent, uint32_t flags, DevInfo *d) {
  char u[512], dir[2048]; struct stat st; w2u(id, 512, u, sizeof u);
@@ -225,7 +225,7 @@ void *SetupDiGetClassDevs(void *guid, const wch *enumerator, void *parent, uint3
 }
 BOOL SetupDiEnumDeviceInfo(Set *s, uint32_t index, DevInfo *d) {
  if (index >= (uint32_t)s->n) FAIL(NO_MORE_ITEMS);
- memset(d->ClassGuid, 0, 16); d->DevInst = devinst(s->dev[index].id); d->Reserved = index; return 1;
+ fill(s, (int)index, d); return 1;
 }
 BOOL SetupDiGetDeviceInstanceId(Set *s, DevInfo *d, wch *id, uint32_t size, uint32_t *needed) {
  const char *v = s->dev[d->Reserved].id; if (needed) *needed = (uint32_t)strlen(v) + 1;
@@ -269,9 +269,9 @@ BOOL DiInstallDevice(void *parent, Set *s, DevInfo *d, DriverInfo *di, uint32_t 
  char guid[80], val[128], dir[2048]; snprintf(guid, sizeof guid, "%s\\", v->drv[di->Reserved].guid);
  for (char *c = guid; *c; c++) *c = (char)tolower((unsigned char)*c);
  snprintf(val, sizeof val, "%s%04d", guid, lowest(v->id, "", "Driver", guid, 0)); keydir(dir, v->id, "");
- if (!setval(dir, "Driver", val)) FAIL(5); /* ERROR_ACCESS_DENIED */
+ if (!setval(dir, "Driver", val)) FAIL(ACCESS_DENIED);
  snprintf(val, sizeof val, "COM%d", lowest(v->id, "device parameters", "PortName", "COM", 3)); keydir(dir, v->id, "device parameters");
- if (!setval(dir, "PortName", val)) FAIL(5);
+ if (!setval(dir, "PortName", val)) FAIL(ACCESS_DENIED);
  if (reboot) *reboot = 0;
  return 1;
 }
@@ -286,7 +286,7 @@ uint32_t CM_Get_DevNode_Status(uint32_t *status, uint32_t *problem, uint32_t ins
 BOOL SetupDiSetDeviceRegistryProperty(Set *s, DevInfo *d, uint32_t property, const uint8_t *value, uint32_t length) {
  if (property != 12) FAIL(0xE0000209); /* only SPDRP_FRIENDLYNAME; else ERROR_INVALID_REG_PROPERTY */
  char name[1024], dir[2048]; w2u((const wch *)value, length / 2, name, sizeof name); keydir(dir, s->dev[d->Reserved].id, "");
- if (!setval(dir, "FriendlyName", name)) FAIL(5);
+ if (!setval(dir, "FriendlyName", name)) FAIL(ACCESS_DENIED);
  return 1;
 }
 BOOL SetupCopyOEMInf(const wch *source, const wch *media, uint32_t mediaType, uint32_t style, wch *dest, uint32_t size, uint32_t *required, void *component) {
@@ -298,6 +298,6 @@ BOOL SetupCopyOEMInf(const wch *source, const wch *media, uint32_t mediaType, ui
  if (dest && size < strlen(path) + 1) { fclose(in); FAIL(INSUFFICIENT_BUFFER); }
  FILE *out = fopen(path, "wb"); char buf[8192]; size_t got;
  while (out && (got = fread(buf, 1, sizeof buf, in)) > 0) fwrite(buf, 1, got, out);
- fclose(in); if (!out) FAIL(5);
+ fclose(in); if (!out) FAIL(ACCESS_DENIED);
  fclose(out); if (dest) u2w(path, dest, size); return 1;
 }
